@@ -1,0 +1,1 @@
+<%@ Application Inherits="TwoWayWS.Global" Language="C#" %>

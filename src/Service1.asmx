@@ -1,0 +1,1 @@
+<%@ WebService Class="TwoWayWS.Service1" Language="C#" %>
