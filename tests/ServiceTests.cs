@@ -116,6 +116,15 @@ public class ServiceTests : IDisposable
 	}
 
 	[Fact]
+	public async Task Sends_WithNobodyListening_ReturnAtOnce()
+	{
+		Assert.Equal("LoginResponse", (await Login("alice")).Name.LocalName);
+		Assert.Equal("alice", Field(Assert.Single(await service.Listen(0, 0)), "UserName"));
+		Assert.Equal("LoginResponse", (await Login("bob")).Name.LocalName);
+		Assert.Equal("LogOutResponse", (await service.Call("LogOut", "<eventObject><UserName>bob</UserName></eventObject>")).Name.LocalName);
+	}
+
+	[Fact]
 	public async Task Login_UnderTakenName_IsFault_AndServiceGoesOn()
 	{
 		var listen = await Listening();

@@ -39,6 +39,10 @@ namespace TwoWayWS
 				//Set the listener count to the number of listeners waiting for this event
 				Global.ListenerCount = Global.WaitingListenerList.Count;
 
+				//With no listener waiting there is nobody to wait for
+				if (Global.ListenerCount == 0)
+					Global.AllListenersReleased.Set();
+
 				//signal all the listeners waiting for the event
 				//They will release the thread that connected with the client
 				//and send back the contents of the EventsList to the client
