@@ -67,6 +67,15 @@ public sealed class Service : IDisposable
 		(await Call("Listen", $"<myLastEventID>{lastEventId}</myLastEventID><myLastEventsListResetId>{lastResetId}</myLastEventsListResetId>"))
 			.Descendants(Ns + "EventObject").ToArray();
 
+	/// <summary>
+	/// Listens after the ids of the last event a client received (none: 0, 0)
+	/// </summary>
+	public Task<XElement[]> Listen(XElement[]? received)
+	{
+		var last = received?.LastOrDefault();
+		return last == null ? Listen(0, 0) : Listen((int)last.Element(Ns + "EventID")!, (int)last.Element(Ns + "EventsListResetID")!);
+	}
+
 	public void Dispose()
 	{
 		Process.Start("kill", script.Id.ToString()).WaitForExit();

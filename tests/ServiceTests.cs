@@ -17,9 +17,7 @@ public class ServiceTests : IDisposable
 	/// </summary>
 	async Task<Task<XElement[]>> Listening(XElement[]? received = null)
 	{
-		var last = received?.Last();
-		var listen = service.Listen(last == null ? 0 : (int)last.Element(Service.Ns + "EventID")!,
-			last == null ? 0 : (int)last.Element(Service.Ns + "EventsListResetID")!);
+		var listen = service.Listen(received);
 		await Task.Delay(500);
 		Assert.False(listen.IsCompleted);
 		return listen;

@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Xunit;
 
 namespace TwoWayWS.Tests;
@@ -18,5 +19,43 @@ public class TimeoutTests : IDisposable
 		var events = await service.Listen(0, 0);
 		Assert.InRange(DateTime.Now - started, TimeSpan.FromSeconds(17), TimeSpan.FromSeconds(20));
 		Assert.Null(Assert.Single(events).Attribute(Service.Xsi + "type"));
+	}
+
+	[Fact]
+	public async Task TimedOutListeners_WhileEventsPending_LeaveNothingCounted()
+	{
+		var listen = service.Listen(null);
+		await Task.Delay(500);
+		await service.Call("Login", "<eventObject><UserName>alice</UserName></eventObject>");
+		listen = service.Listen(await listen);
+		await Task.Delay(500);
+		// bob is not listening, so his login stays in the EventsList
+		await service.Call("Login", "<eventObject><UserName>bob</UserName></eventObject>");
+		var received = await listen;
+
+		var timedOut = await Task.WhenAll(service.Listen(received), service.Listen(received));
+		var messages = timedOut.Select(events => MessageAfter(events.Length > 0 ? events : received)).ToArray();
+		await Task.Delay(500);
+		var sent = await service.Call("SendChatMessage", "<eventObject><From>alice</From><Message>still there?</Message></eventObject>");
+		Assert.Equal("SendChatMessageResponse", sent.Name.LocalName);
+		foreach (var message in await Task.WhenAll(messages))
+			Assert.Equal("still there?", (string?)message.Element(Service.Ns + "Message"));
+	}
+
+	/// <summary>
+	/// A client that goes on listening, with the ids of what it received, until a message comes
+	/// </summary>
+	async Task<XElement> MessageAfter(XElement[] received)
+	{
+		for (int round = 0; round < 3; round++)
+		{
+			var events = await service.Listen(received);
+			var message = events.FirstOrDefault(e => (string?)e.Attribute(Service.Xsi + "type") == "MessageEvent");
+			if (message != null)
+				return message;
+			if (events.Length > 0)
+				received = events;
+		}
+		throw new TimeoutException("no message");
 	}
 }

@@ -81,7 +81,7 @@ namespace TwoWayWS
 
 			if (bTimedOut)
 			{
-				if (Global.EventsList.Count == 0)
+				//Send the dummy event also while events are pending, so that our wait handle is counted and released
 				{
 					EventObject nonExistantEvent = new EventObject();
 					lock (Global.LockObj)
