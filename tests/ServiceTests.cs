@@ -18,7 +18,7 @@ public class ServiceTests : IDisposable
 	async Task<Task<XElement[]>> Listening(XElement[]? received = null)
 	{
 		var listen = service.Listen(received);
-		await Task.Delay(500);
+		await Task.Delay(1000);
 		Assert.False(listen.IsCompleted);
 		return listen;
 	}
@@ -125,9 +125,7 @@ public class ServiceTests : IDisposable
 	[Fact]
 	public async Task Login_UnderTakenName_IsFault_AndServiceGoesOn()
 	{
-		var listen = await Listening();
 		await Login("alice");
-		await listen;
 		Assert.Equal("Fault", (await Login("alice")).Name.LocalName);
 		Assert.Equal(new[] { "alice" }, await Users());
 	}

@@ -25,17 +25,17 @@ public class TimeoutTests : IDisposable
 	public async Task TimedOutListeners_WhileEventsPending_LeaveNothingCounted()
 	{
 		var listen = service.Listen(null);
-		await Task.Delay(500);
+		await Task.Delay(1000);
 		await service.Call("Login", "<eventObject><UserName>alice</UserName></eventObject>");
 		listen = service.Listen(await listen);
-		await Task.Delay(500);
+		await Task.Delay(1000);
 		// bob is not listening, so his login stays in the EventsList
 		await service.Call("Login", "<eventObject><UserName>bob</UserName></eventObject>");
 		var received = await listen;
 
 		var timedOut = await Task.WhenAll(service.Listen(received), service.Listen(received));
 		var messages = timedOut.Select(events => MessageAfter(events.Length > 0 ? events : received)).ToArray();
-		await Task.Delay(500);
+		await Task.Delay(1000);
 		var sent = await service.Call("SendChatMessage", "<eventObject><From>alice</From><Message>still there?</Message></eventObject>");
 		Assert.Equal("SendChatMessageResponse", sent.Name.LocalName);
 		foreach (var message in await Task.WhenAll(messages))
