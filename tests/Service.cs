@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Xml.Linq;
+using Xunit;
 
 namespace TwoWayWS.Tests;
 
@@ -14,7 +15,7 @@ public sealed class Service : IDisposable
 	public static readonly XNamespace Ns = "http://tempuri.org/";
 	public static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
 
-	public readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
+	readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(60) };
 	readonly Process script;
 	readonly string url;
 
@@ -30,8 +31,8 @@ public sealed class Service : IDisposable
 		{
 			try
 			{
-				if (Http.GetAsync(url + "?wsdl").Result.StatusCode == HttpStatusCode.OK)
-					return;
+				Wsdl().Wait();
+				return;
 			}
 			catch (AggregateException) when (DateTime.Now < until)
 			{
@@ -48,7 +49,7 @@ public sealed class Service : IDisposable
 		return port;
 	}
 
-	public Task<string> Wsdl() => Http.GetStringAsync(url + "?wsdl");
+	public Task<string> Wsdl() => http.GetStringAsync(url + "?wsdl");
 
 	/// <summary>
 	/// Posts a SOAP call and returns the element in the response body: the method's response or a soap:Fault
@@ -59,7 +60,7 @@ public sealed class Service : IDisposable
 			+ $"<soap:Body><{method} xmlns=\"http://tempuri.org/\">{parameters}</{method}></soap:Body></soap:Envelope>";
 		var request = new HttpRequestMessage(HttpMethod.Post, url) { Content = new StringContent(envelope, Encoding.UTF8, "text/xml") };
 		request.Headers.Add("SOAPAction", $"\"http://tempuri.org/{method}\"");
-		var response = await Http.SendAsync(request);
+		var response = await http.SendAsync(request);
 		return XDocument.Parse(await response.Content.ReadAsStringAsync()).Root!.Elements().Last().Elements().First();
 	}
 
@@ -75,6 +76,23 @@ public sealed class Service : IDisposable
 		var last = received?.LastOrDefault();
 		return last == null ? Listen(0, 0) : Listen((int)last.Element(Ns + "EventID")!, (int)last.Element(Ns + "EventsListResetID")!);
 	}
+
+	/// <summary>
+	/// Starts a client's Listen, after the ids of the last event it received, and gives it time to block
+	/// </summary>
+	public async Task<Task<XElement[]>> Listening(XElement[]? received = null)
+	{
+		var listen = Listen(received);
+		await Task.Delay(1000);
+		Assert.False(listen.IsCompleted);
+		return listen;
+	}
+
+	public Task<XElement> Login(string name) => Call("Login", $"<eventObject><UserName>{name}</UserName></eventObject>");
+
+	public static string? Type(XElement e) => (string?)e.Attribute(Xsi + "type");
+
+	public static string? Field(XElement e, string name) => (string?)e.Element(Ns + name);
 
 	public void Dispose()
 	{

@@ -12,23 +12,6 @@ public class ServiceTests : IDisposable
 
 	public void Dispose() => service.Dispose();
 
-	/// <summary>
-	/// Starts a client's Listen, after the ids of the last event it received, and gives it time to block
-	/// </summary>
-	async Task<Task<XElement[]>> Listening(XElement[]? received = null)
-	{
-		var listen = service.Listen(received);
-		await Task.Delay(1000);
-		Assert.False(listen.IsCompleted);
-		return listen;
-	}
-
-	static string? Type(XElement e) => (string?)e.Attribute(Service.Xsi + "type");
-
-	static string? Field(XElement e, string name) => (string?)e.Element(Service.Ns + name);
-
-	Task<XElement> Login(string name) => service.Call("Login", $"<eventObject><UserName>{name}</UserName></eventObject>");
-
 	async Task<string?[]> Users() =>
 		(await service.Call("GetAllUsers")).Descendants(Service.Ns + "UserName").Select(u => (string?)u).ToArray();
 
@@ -43,90 +26,90 @@ public class ServiceTests : IDisposable
 	[Fact]
 	public async Task Login_WakesListener_AndGetAllUsersListsBoth()
 	{
-		var listen = await Listening();
-		await Login("alice");
+		var listen = await service.Listening();
+		await service.Login("alice");
 		var events = await listen;
-		Assert.Equal("LoginEvent", Type(Assert.Single(events)));
-		Assert.Equal("alice", Field(events[0], "UserName"));
+		Assert.Equal("LoginEvent", Service.Type(Assert.Single(events)));
+		Assert.Equal("alice", Service.Field(events[0], "UserName"));
 
-		listen = await Listening(events);
-		await Login("bob");
-		Assert.Equal("bob", Field(Assert.Single(await listen), "UserName"));
+		listen = await service.Listening(events);
+		await service.Login("bob");
+		Assert.Equal("bob", Service.Field(Assert.Single(await listen), "UserName"));
 		Assert.Equal(new[] { "alice", "bob" }, (await Users()).Order());
 	}
 
 	[Fact]
 	public async Task SendChatMessage_ReachesEveryListener()
 	{
-		var listens = new[] { await Listening(), await Listening() };
+		var listens = new[] { await service.Listening(), await service.Listening() };
 		await service.Call("SendChatMessage", "<eventObject><From>alice</From><Message>hello all</Message></eventObject>");
 		foreach (var events in await Task.WhenAll(listens))
 		{
-			Assert.Equal("MessageEvent", Type(Assert.Single(events)));
-			Assert.Equal("alice", Field(events[0], "From"));
-			Assert.Equal("hello all", Field(events[0], "Message"));
+			Assert.Equal("MessageEvent", Service.Type(Assert.Single(events)));
+			Assert.Equal("alice", Service.Field(events[0], "From"));
+			Assert.Equal("hello all", Service.Field(events[0], "Message"));
 		}
 	}
 
 	[Fact]
 	public async Task LogOut_WakesListener_AndDropsUser()
 	{
-		var listen = await Listening();
-		await Login("alice");
+		var listen = await service.Listening();
+		await service.Login("alice");
 		var events = await listen;
-		listen = await Listening(events);
-		await Login("bob");
+		listen = await service.Listening(events);
+		await service.Login("bob");
 		events = await listen;
 
-		listen = await Listening(events);
+		listen = await service.Listening(events);
 		await service.Call("LogOut", "<eventObject><UserName>bob</UserName></eventObject>");
 		events = await listen;
-		Assert.Equal("LoggedOutEvent", Type(Assert.Single(events)));
-		Assert.Equal("bob", Field(events[0], "UserName"));
+		Assert.Equal("LoggedOutEvent", Service.Type(Assert.Single(events)));
+		Assert.Equal("bob", Service.Field(events[0], "UserName"));
 		Assert.Equal(new[] { "alice" }, await Users());
 	}
 
 	[Fact]
 	public async Task Listen_WithOlderEventIdOrOldResetId_ReturnsMissedEventsAtOnce()
 	{
-		var listen = await Listening();
-		await Login("alice");
-		listen = await Listening(await listen);
-		await Login("bob");
+		var listen = await service.Listening();
+		await service.Login("alice");
+		listen = await service.Listening(await listen);
+		await service.Login("bob");
 		await listen;
 
 		// bob's login stays buffered (bob was not listening): EventID 1 of reset 1
 		foreach (var (lastEventId, lastResetId) in new[] { (0, 1), (1, 0) })
 		{
 			var events = await service.Listen(lastEventId, lastResetId);
-			Assert.Equal("bob", Field(Assert.Single(events), "UserName"));
-			Assert.Equal(("1", "1"), (Field(events[0], "EventID"), Field(events[0], "EventsListResetID")));
+			Assert.Equal("bob", Service.Field(Assert.Single(events), "UserName"));
+			Assert.Equal(("1", "1"), (Service.Field(events[0], "EventID"), Service.Field(events[0], "EventsListResetID")));
 		}
 	}
 
 	[Fact]
 	public async Task ReleaseListeners_ReleasesWaitingClient()
 	{
-		var listen = await Listening();
+		var listen = await service.Listening();
 		await service.Call("ReleaseListeners", "<eo><EventID>0</EventID><EventsListResetID>0</EventsListResetID></eo>");
 		var events = await listen;
-		Assert.Null(Type(Assert.Single(events)));
+		Assert.Null(Service.Type(Assert.Single(events)));
 	}
 
 	[Fact]
 	public async Task Sends_WithNobodyListening_ReturnAtOnce()
 	{
-		Assert.Equal("LoginResponse", (await Login("alice")).Name.LocalName);
-		Assert.Equal("alice", Field(Assert.Single(await service.Listen(0, 0)), "UserName"));
-		Assert.Equal("LoginResponse", (await Login("bob")).Name.LocalName);
+		Assert.Equal("LoginResponse", (await service.Login("alice")).Name.LocalName);
+		Assert.Equal("alice", Service.Field(Assert.Single(await service.Listen(0, 0)), "UserName"));
+		Assert.Equal("LoginResponse", (await service.Login("bob")).Name.LocalName);
 		Assert.Equal("LogOutResponse", (await service.Call("LogOut", "<eventObject><UserName>bob</UserName></eventObject>")).Name.LocalName);
 	}
 
 	[Fact]
 	public async Task Login_UnderTakenName_IsFault_AndServiceGoesOn()
 	{
-		await Login("alice");
-		Assert.Equal("Fault", (await Login("alice")).Name.LocalName);
+		await service.Login("alice");
+		Assert.Equal("Fault", (await service.Login("alice")).Name.LocalName);
 		Assert.Equal(new[] { "alice" }, await Users());
 	}
 }

@@ -18,19 +18,17 @@ public class TimeoutTests : IDisposable
 		var started = DateTime.Now;
 		var events = await service.Listen(0, 0);
 		Assert.InRange(DateTime.Now - started, TimeSpan.FromSeconds(17), TimeSpan.FromSeconds(20));
-		Assert.Null(Assert.Single(events).Attribute(Service.Xsi + "type"));
+		Assert.Null(Service.Type(Assert.Single(events)));
 	}
 
 	[Fact]
 	public async Task TimedOutListeners_WhileEventsPending_LeaveNothingCounted()
 	{
-		var listen = service.Listen(null);
-		await Task.Delay(1000);
-		await service.Call("Login", "<eventObject><UserName>alice</UserName></eventObject>");
-		listen = service.Listen(await listen);
-		await Task.Delay(1000);
+		var listen = await service.Listening();
+		await service.Login("alice");
+		listen = await service.Listening(await listen);
 		// bob is not listening, so his login stays in the EventsList
-		await service.Call("Login", "<eventObject><UserName>bob</UserName></eventObject>");
+		await service.Login("bob");
 		var received = await listen;
 
 		var timedOut = await Task.WhenAll(service.Listen(received), service.Listen(received));
@@ -39,7 +37,7 @@ public class TimeoutTests : IDisposable
 		var sent = await service.Call("SendChatMessage", "<eventObject><From>alice</From><Message>still there?</Message></eventObject>");
 		Assert.Equal("SendChatMessageResponse", sent.Name.LocalName);
 		foreach (var message in await Task.WhenAll(messages))
-			Assert.Equal("still there?", (string?)message.Element(Service.Ns + "Message"));
+			Assert.Equal("still there?", Service.Field(message, "Message"));
 	}
 
 	/// <summary>
@@ -50,7 +48,7 @@ public class TimeoutTests : IDisposable
 		for (int round = 0; round < 3; round++)
 		{
 			var events = await service.Listen(received);
-			var message = events.FirstOrDefault(e => (string?)e.Attribute(Service.Xsi + "type") == "MessageEvent");
+			var message = events.FirstOrDefault(e => Service.Type(e) == "MessageEvent");
 			if (message != null)
 				return message;
 			if (events.Length > 0)
