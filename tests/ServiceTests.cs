@@ -43,11 +43,27 @@ public class ServiceTests : IDisposable
 	{
 		var listens = new[] { await service.Listening(), await service.Listening() };
 		await service.Call("SendChatMessage", "<eventObject><From>alice</From><Message>hello all</Message></eventObject>");
-		foreach (var events in await Task.WhenAll(listens))
+		var received = await Task.WhenAll(listens);
+		foreach (var events in received)
 		{
 			Assert.Equal("MessageEvent", Service.Type(Assert.Single(events)));
 			Assert.Equal("alice", Service.Field(events[0], "From"));
 			Assert.Equal("hello all", Service.Field(events[0], "Message"));
+		}
+
+		// with every logged-in user listening, each send clears the events it delivered: round after round,
+		// both listeners, woken together, must get the message before their send clears it
+		await service.Login("alice");
+		await service.Login("bob");
+		received = await Task.WhenAll(received.Select(service.Listen));
+		for (int round = 0; round < 50; round++)
+		{
+			listens = received.Select(service.Listen).ToArray();
+			await Task.Delay(200);
+			await service.Call("SendChatMessage", $"<eventObject><From>bob</From><Message>round {round}</Message></eventObject>");
+			received = await Task.WhenAll(listens);
+			foreach (var events in received)
+				Assert.Equal($"round {round}", Service.Field(Assert.Single(events), "Message"));
 		}
 	}
 

@@ -105,12 +105,12 @@ namespace TwoWayWS
 			{
 				Global.ListenerCount--;
 				Trace.WriteLine("Listen - Listen count is zero - every listener got the message/event");
-			}
 
-			//Every listener has received the event, so the sender may go on
-			if (Global.ListenerCount == 0)
-			{
-				Global.AllListenersReleased.Set();
+				//Every listener has received the event, so the sender may go on
+				if (Global.ListenerCount == 0)
+				{
+					Global.AllListenersReleased.Set();
+				}
 			}
 
 			return eventArray;
