@@ -183,7 +183,7 @@ namespace TwoWayWS
 			{
 				usersArray = new LoginEvent[Global.loggedInUsers.Count];
 				System.Collections.IEnumerator itr =
-					(System.Collections.IEnumerator)Global.loggedInUsers.Values.GetEnumerator();
+					Global.loggedInUsers.Values.GetEnumerator();
 				int i = 0;
 				while (itr.MoveNext())
 				{
